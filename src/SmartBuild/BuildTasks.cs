@@ -35,6 +35,7 @@ namespace Com.mileFen.BuildTasks
 			if(xsdfiles.Length == 0)
 				return true;
 
+			Directory.CreateDirectory(Path.Combine(this.PreFolder,"Properties"));
 			if(File.Exists(CodeGenTool))
 			{
 				//依次生成代码文件
@@ -155,10 +156,10 @@ namespace Com.mileFen.BuildTasks
 		private string CreatePreProject()
 		{
 			//根据项目输出目录
-			UnloadFileFromResource("BuildTasks.Resource.AssemblyInfo.cs",this.PreFolder + "\\\\Properties\\AssemblyInfo.cs");
+			UnloadFileFromResource("BuildTasks.Resource.AssemblyInfo.cs",Path.Combine(this.PreFolder,"Properties","AssemblyInfo.cs"));
 
 			//根据Xsd.cs文件生成项目文件
-			string proj = this.PreFolder + "\\\\" + PreProjectName + ".csproj";
+			string proj = Path.Combine(this.PreFolder,PreProjectName + ".csproj");
 			//读取导出模板项目文件
 			UnloadFileFromResource("BuildTasks.Resource.CsProject.xml",proj);
 
@@ -196,10 +197,10 @@ namespace Com.mileFen.BuildTasks
 			string Config = CurrentProject.GetEvaluatedProperty("Configuration");
 			Project project = new Project();
 			project.Load(proj);
-			project.SetProperty("Configuration",Config);
-			project.SetProperty("AssemblyName",AssemblyName);
-			project.SetProperty("RootNamespace",Namespace);
-			project.SetProperty("ProjectGuid",Guid.NewGuid().ToString());
+			project.GlobalProperties.SetProperty("Configuration",Config);
+			project.GlobalProperties.SetProperty("AssemblyName",AssemblyName);
+			project.GlobalProperties.SetProperty("RootNamespace",Namespace);
+			project.GlobalProperties.SetProperty("ProjectGuid",Guid.NewGuid().ToString());
 			for(int i=0;i<references.Length;i++)
 			{
 				project.AddNewItem("Reference",references[i]);
