@@ -71,8 +71,9 @@ namespace Com.mileFen.BuildTasks
 
 			StreamReader out_reader = p.StandardOutput;//截取输出流 
 			StreamReader error_reader = p.StandardError;//截取错误信息 
+			System.Threading.Tasks.Task<string> errread = error_reader.ReadToEndAsync();//同时读取错误信息, 以免错误流写满时阻塞
 			string outasync = out_reader.ReadToEnd();
-			string errasync = error_reader.ReadToEnd();
+			string errasync = errread.Result;
 
 			out_reader.Close();
 			error_reader.Close();
