@@ -49,7 +49,7 @@ namespace Com.mileFen.BuildTasks
 			string proj = CreatePreProject();
 			bool b = BuildPreProject(proj);
 
-			return (!base.Log.HasLoggedErrors);
+			return b && (!base.Log.HasLoggedErrors);
 		}
 
 		#region 生成Xsd代码使用的方法
@@ -210,7 +210,8 @@ namespace Com.mileFen.BuildTasks
 			bool b = project.Build(new string[]{"Build"},outputs);
 
 			ITaskItem[] tasks = (ITaskItem[])outputs["Build"];
-			_assemblyFullName = 	tasks[0].ItemSpec;
+			if(b)
+				_assemblyFullName = 	tasks[0].ItemSpec;
 
 			project.Save(proj);
 			return b;
