@@ -47,9 +47,9 @@ namespace Com.mileFen.BuildTasks
 
 			//生成主命名空间的项目文件
 			string proj = CreatePreProject();
-			bool b = BuildPreProject(proj);
+			bool built = BuildPreProject(proj);
 
-			return b && (!base.Log.HasLoggedErrors);
+			return built && (!base.Log.HasLoggedErrors);
 		}
 
 		#region 生成Xsd代码使用的方法
@@ -72,17 +72,17 @@ namespace Com.mileFen.BuildTasks
 			StreamReader out_reader = p.StandardOutput;//截取输出流 
 			StreamReader error_reader = p.StandardError;//截取错误信息 
 			System.Threading.Tasks.Task<string> errread = error_reader.ReadToEndAsync();//同时读取错误信息, 以免错误流写满时阻塞
-			string outasync = out_reader.ReadToEnd();
-			string errasync = errread.Result;
+			string outText = out_reader.ReadToEnd();
+			string errText = errread.Result;
 
 			out_reader.Close();
 			error_reader.Close();
 
-			if(!string.IsNullOrEmpty(errasync))
-				base.Log.LogError(errasync);
+			if(!string.IsNullOrEmpty(errText))
+				base.Log.LogError(errText);
 			
-			if(!string.IsNullOrEmpty(outasync))
-				base.Log.LogMessage(outasync);
+			if(!string.IsNullOrEmpty(outText))
+				base.Log.LogMessage(outText);
 		}
 
 		/// <summary>
@@ -94,7 +94,7 @@ namespace Com.mileFen.BuildTasks
 			if(File.Exists(XsdCollectionFileName))
 			{
 				ArrayList files = new ArrayList();
-				ArrayList re = new ArrayList();
+				ArrayList refs = new ArrayList();
 				string aline = null;			
 				
 				using(StreamReader reader = File.OpenText(XsdCollectionFileName))
@@ -121,7 +121,7 @@ namespace Com.mileFen.BuildTasks
 								}
 								break;
 							case "&":
-								re.Add(aline);
+								refs.Add(aline);
 								break;
 							default:
 								break;
@@ -129,7 +129,7 @@ namespace Com.mileFen.BuildTasks
 					}
 					reader.Close();
 				}
-				references = (string[])re.ToArray(typeof(string));
+				references = (string[])refs.ToArray(typeof(string));
 				return (string[])files.ToArray(typeof(string));
 			}
 			return new string[0];
@@ -174,9 +174,9 @@ namespace Com.mileFen.BuildTasks
 		/// <param name="destination"></param>
 		private void UnloadFileFromResource(string source,string destination)
 		{
-			System.Reflection.Assembly a = System.Reflection.Assembly.GetCallingAssembly();
+			System.Reflection.Assembly assembly = System.Reflection.Assembly.GetCallingAssembly();
 			
-			Stream stream = a.GetManifestResourceStream(source);
+			Stream stream = assembly.GetManifestResourceStream(source);
 			//读取导出模板项目文件
 			using(StreamWriter writer = File.CreateText(destination))
 			{
@@ -195,10 +195,10 @@ namespace Com.mileFen.BuildTasks
 		/// <returns></returns>
 		private bool BuildPreProject(string proj)
 		{
-			string Config = CurrentProject.GetEvaluatedProperty("Configuration");
+			string config = CurrentProject.GetEvaluatedProperty("Configuration");
 			Project project = new Project();
 			project.Load(proj);
-			project.GlobalProperties.SetProperty("Configuration",Config);
+			project.GlobalProperties.SetProperty("Configuration",config);
 			project.GlobalProperties.SetProperty("AssemblyName",AssemblyName);
 			project.GlobalProperties.SetProperty("RootNamespace",Namespace);
 			project.GlobalProperties.SetProperty("ProjectGuid",Guid.NewGuid().ToString());
@@ -207,14 +207,14 @@ namespace Com.mileFen.BuildTasks
 				project.AddNewItem("Reference",references[i]);
 			}
 			System.Collections.IDictionary outputs = new System.Collections.Hashtable();
-			bool b = project.Build(new string[]{"Build"},outputs);
+			bool built = project.Build(new string[]{"Build"},outputs);
 
-			ITaskItem[] tasks = (ITaskItem[])outputs["Build"];
-			if(b)
-				_assemblyFullName = 	tasks[0].ItemSpec;
+			ITaskItem[] builtItems = (ITaskItem[])outputs["Build"];
+			if(built)
+				_assemblyFullName = builtItems[0].ItemSpec;
 
 			project.Save(proj);
-			return b;
+			return built;
 		}
 
 		private Project CurrentProject
