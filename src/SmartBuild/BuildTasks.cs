@@ -18,7 +18,7 @@ namespace Com.mileFen.BuildTasks
 		private string _xsdCollectionFileName = "xsd.include";
 		private string _codeGenTool;
 		private string _assemblyName;
-		private string _preProject;
+		private string _preProjectName;
 		private string _preFolder;
 		private string _namespace;
 		private string _assemblyFullName;
@@ -275,8 +275,8 @@ namespace Com.mileFen.BuildTasks
 		[Required]
 		public string PreProjectName
 		{
-			get { return _preProject; }
-			set { _preProject = value; }
+			get { return _preProjectName; }
+			set { _preProjectName = value; }
 		}
 
 		/// <summary>
